@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.FirstDataPlugin.Extensions;
 using Resto.Front.Api.FirstDataPlugin.Interfaces;

@@ -15,7 +15,7 @@ namespace Example
     {
         private static void Main()
         {
-            var front = new Front(Console.Out, (title, message) =>
+            var front = new FrontHost(Console.Out, (title, message) =>
             {
                 Console.Write(title + " " + message + " [y/n] ");
                 return Console.ReadLine()?.Trim().StartsWith("y", StringComparison.OrdinalIgnoreCase) == true;

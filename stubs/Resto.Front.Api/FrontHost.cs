@@ -19,9 +19,9 @@ namespace Resto.Front.Api.StandIn
     /// Makes the host's services and sets them into PluginContext, as the front does before it
     /// constructs a plugin.
     /// </summary>
-    public sealed class Front
+    public sealed class FrontHost
     {
-        public Front(TextWriter output, Func<string, string, bool> answer)
+        public FrontHost(TextWriter output, Func<string, string, bool> answer)
         {
             PluginContext.Log = new FrontLog(output);
             PluginContext.Operations = Operations;

@@ -118,7 +118,7 @@ namespace Resto.Front.Api.StandIn
 
         public void Print(ReceiptSlip slip)
         {
-            string text = string.Join(Environment.NewLine, slip.Doc.Nodes().Select(node => node is XElement element ? element.Value : node.ToString()));
+            string text = string.Join(Environment.NewLine, slip.Doc.Nodes().Select(node => node is XElement element ? element.Value : ((XText)node).Value));
             Slips.Add(text);
             _output.WriteLine("---- slip ----" + Environment.NewLine + text + Environment.NewLine + "--------------");
         }

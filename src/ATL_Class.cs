@@ -53,9 +53,7 @@ namespace Resto.Front.Api.FirstDataPlugin
                     XElement doc = new XElement("doc");
                     foreach (string line in receipt.Split('\n'))
                     {
-                        // Lines are added as bare text, unlike the purchase receipt, which wraps
-                        // each line in a "left" element.
-                        doc.Add(line);
+                        doc.Add(new XElement("left", line));
                     }
 
                     if (print)
@@ -73,7 +71,7 @@ namespace Resto.Front.Api.FirstDataPlugin
                     XElement doc = new XElement("doc");
                     foreach (string line in receipt.Split('\n'))
                     {
-                        doc.Add(line);
+                        doc.Add(new XElement("left", line));
                     }
                     if (print)
                         printer.Print(new ReceiptSlip { Doc = doc });

@@ -102,12 +102,12 @@ namespace Resto.Front.Api.FirstDataPlugin.Tests
         }
 
         [Theory]
-        [InlineData(null, true, true, "VOID", 1)]
-        [InlineData("P012", true, false, "", 1)]
-        [InlineData(null, false, true, "no transaction found", 1)]
-        [InlineData("B003", true, false, "", 1)]
-        [InlineData("E001", true, false, "", 3)]
-        public void DoVoidAnswersByTheTerminalsCode(string code, bool purchaseFirst, bool voided, string status, int tries)
+        [InlineData(null, true, true, "VOID", 1, 5)]
+        [InlineData("P012", true, false, "", 1, 2)]
+        [InlineData(null, false, true, "no transaction found", 1, 0)]
+        [InlineData("B003", true, false, "", 1, 1)]
+        [InlineData("E001", true, false, "", 3, 0)]
+        public void DoVoidAnswersByTheTerminalsCode(string code, bool purchaseFirst, bool voided, string status, int tries, int printedLines)
         {
             if (purchaseFirst)
             {
@@ -122,6 +122,8 @@ namespace Resto.Front.Api.FirstDataPlugin.Tests
             Assert.Equal(status, LastStatus);
             Assert.Equal(tries, Terminal.Commands.Count);
             Assert.NotEmpty(result);
+            // Each line of the terminal's receipt is printed as a line of its own.
+            Assert.Equal(printedLines, Front.Printer.Slips.Sum(slip => slip.Split('\n').Length));
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace Resto.Front.Api.FirstDataPlugin.Service.Project
                     XElement printDoc = new XElement("doc");
                     foreach (string line in receiptData.Split('\n'))
                     {
-                        printDoc.Add(line);
+                        printDoc.Add(new XElement("left", line));
                     }
                     if (print)
                     {
@@ -58,7 +58,7 @@ namespace Resto.Front.Api.FirstDataPlugin.Service.Project
                     XElement printDoc = new XElement("doc");
                     foreach (string line in receiptData.Split('\n'))
                     {
-                        printDoc.Add(line);
+                        printDoc.Add(new XElement("left", line));
                     }
                     if (print)
                     {

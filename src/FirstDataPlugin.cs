@@ -26,6 +26,11 @@ namespace Resto.Front.Api.FirstDataPlugin
         private readonly IServiceProvider _serviceProvider;
         private readonly IJournal _journal;
         private readonly IApi _api;
+        /// <summary>
+        /// True when InitializeUiDispatcher started the WPF Application itself. A reused one belongs to
+        /// the process, and Dispose leaves it running.
+        /// </summary>
+        private static bool _ownsUiDispatcher;
 
         /// <summary>
         /// The constructor never lets an exception escape. Any failure is shown as an error
@@ -146,12 +151,18 @@ namespace Resto.Front.Api.FirstDataPlugin
                 // Blocks until Run raises Startup, so Application.Current is set when the
                 // constructor returns.
                 uiThreadStartedSignal.WaitOne();
+                _ownsUiDispatcher = true;
             }
         }
 
         private static void ShutdownUiDispatcher()
         {
-            // Stops the dispatcher loop and waits for its thread to end.
+            if (!_ownsUiDispatcher)
+            {
+                return;
+            }
+
+            // Stops the dispatcher loop that InitializeUiDispatcher started and waits for its thread to end.
             System.Windows.Application.Current.Dispatcher.InvokeShutdown();
             System.Windows.Application.Current.Dispatcher.Thread.Join();
         }

@@ -153,7 +153,7 @@ namespace Resto.Front.Api.FirstDataPlugin.Service.PaymentProcessor
                     answer = new SaveData();
                     answer.CardDataEnc = transaction.CardDataEnc;
                     answer.CardFilter = transaction.CardFilter;
-                    answer.Challenge = transaction.Challenge; ;
+                    answer.Challenge = transaction.Challenge;
                     answer.CurrencyCode = transaction.CurrencyCode;
                     answer.LoyaltyData = transaction.LoyaltyData;
                     answer.LoyaltyType = transaction.LoyaltyType.ToString();
@@ -337,8 +337,6 @@ namespace Resto.Front.Api.FirstDataPlugin.Service.PaymentProcessor
                 _journal.SetStatus(erc, transaction.ErrorCode);
                 PluginContext.Log.InfoFormat("Refund result: Error code: {0}, Error message: {1} Receipt: {2}", transaction.ErrorCode, transaction.ErrorMessage,
                          transaction.Receipt);
-                string result = string.Format("Refund result: Error code: {0}, Error message: {1} Receipt: {2}", transaction.ErrorCode, transaction.ErrorMessage,
-                         transaction.Receipt);
                 if (transaction.ErrorCode == "P000")
                 {
 
@@ -396,8 +394,7 @@ namespace Resto.Front.Api.FirstDataPlugin.Service.PaymentProcessor
             // newest first.
             while (subscriptions.Count > 0)
             {
-                IDisposable itemToDispose = subscriptions.Pop();
-                itemToDispose.Dispose();
+                subscriptions.Pop().Dispose();
             }
         }
     }

@@ -25,9 +25,7 @@ namespace Resto.Front.Api.FirstDataPlugin.Service.Project
                 using (StreamReader reader = new StreamReader(filename))
                 {
                     XmlSerializer xml = new XmlSerializer(typeof(TransactionStatus));
-                    var serializedObject = xml.Deserialize(reader);
-                    var xtransactionStatus = serializedObject as TransactionStatus;
-                    ERCNumber = int.Parse(xtransactionStatus.ERCNumber);
+                    ERCNumber = int.Parse((xml.Deserialize(reader) as TransactionStatus).ERCNumber);
                 }
             }
             ERCNumber++;
@@ -57,9 +55,7 @@ namespace Resto.Front.Api.FirstDataPlugin.Service.Project
                 using (StreamReader reader = new StreamReader(filename))
                 {
                     XmlSerializer xml = new XmlSerializer(typeof(TransactionStatus));
-                    var serializedObject = xml.Deserialize(reader);
-                    var xtransactionStatus = serializedObject as TransactionStatus;
-                    return xtransactionStatus;
+                    return xml.Deserialize(reader) as TransactionStatus;
                 }
             }
             else

@@ -1,4 +1,4 @@
-    using ECR2ATLLib;
+using ECR2ATLLib;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.FirstDataPlugin.Extensions;
@@ -121,8 +121,6 @@ namespace Resto.Front.Api.FirstDataPlugin.Service.Project
                 {
                     // B codes print only the code and message, not the receipt. Codes matching no
                     // branch print nothing.
-                    string receiptData = ecr2Transaction.Receipt;
-
                     printer.Print(new ReceiptSlip
                     {
                         Doc = new XElement("doc", string.Format("Error code: {0} Error message: {1}",

@@ -40,7 +40,7 @@ namespace Resto.Front.Api.FirstDataPlugin
             for (int i = 0; i < 3; i++)
             {
                 PluginContext.Log.InfoFormat("DoVoid {0}", i + 1);
-                transaction.Void(erc.ToString(), "0");
+                transaction.Void(erc, "0");
                 PluginContext.Log.InfoFormat("Error code: {0}, Error message: {1} Receipt: {2}", transaction.ErrorCode, transaction.ErrorMessage,
                          transaction.Receipt);
                 // "P000" means the terminal accepted the void, so the journal entry is marked
@@ -59,7 +59,7 @@ namespace Resto.Front.Api.FirstDataPlugin
                     if (print)
                         printer.Print(new ReceiptSlip { Doc = doc });
                     result = "Void is succesful";
-                    Journal.SetStatus(erc.ToString(), "VOID");
+                    Journal.SetStatus(erc, "VOID");
                     return true;
                 }
                 // Other "P0" codes are refusals that still carry a receipt; the journal keeps its
@@ -83,7 +83,7 @@ namespace Resto.Front.Api.FirstDataPlugin
                 if (transaction.ErrorCode == "B014")
                 {
                     result = "No transaction";
-                    Journal.SetStatus(erc.ToString(), "no transaction found");
+                    Journal.SetStatus(erc, "no transaction found");
                     return true;
                 }
                 if (transaction.ErrorCode.StartsWith("B"))

@@ -62,7 +62,7 @@ namespace Resto.Front.Api.FirstDataPlugin.Subscriptions
             _subscriptions.Push(_pluginContext.OperationService.AddButtonToPluginsMenu("FirstDataPlugin: Latv - End of day (Settlement)", _addButtonToPluginsMenu.PrintReportSettlement));
             _subscriptions.Push(_pluginContext.OperationService.AddButtonToPluginsMenu("FirstDataPlugin: Latv - Report of debit and credit counters printing", _addButtonToPluginsMenu.PrintReportDebitCredit));
             // Culture is reapplied on every change the front reports.
-            _subscriptions.Push(_pluginContext.NotificationService.CurrentCultureChanged.Subscribe(xc => InitLocalization(xc.culture, xc.uiCulture)));
+            _subscriptions.Push(_pluginContext.NotificationService.CurrentCultureChanged.Subscribe(cultures => InitLocalization(cultures.culture, cultures.uiCulture)));
         }
 
         private void Unsubscribe()
